@@ -256,13 +256,12 @@ namespace BMSCollab
             SetWindowPos(web.Handle, HWND_BOTTOM, 0, 0, 0, 0, flags);
             if (page.IsHandleCreated)
             {
-                if (page.Visible) SetWindowPos(page.Handle, web.Handle, 0, 0, 0, 0, flags);
+                if (page.Visible) page.BringToFront();
                 else if (page.Handle != IntPtr.Zero) SetWindowPos(page.Handle, HWND_BOTTOM, 0, 0, 0, 0, flags);
             }
             if (pageCorner.Visible && pageCorner.IsHandleCreated)
             {
-                IntPtr target = page.Visible && page.IsHandleCreated ? page.Handle : web.Handle;
-                SetWindowPos(pageCorner.Handle, target, 0, 0, 0, 0, flags);
+                pageCorner.BringToFront();
             }
             SetWindowPos(caption.Handle, HWND_TOP, 0, 0, 0, 0, flags);
         }
@@ -931,7 +930,7 @@ namespace BMSCollab
         private void OnDeskWebPointerDown(object sender, MouseEventArgs e)
         {
             if (e.Button != MouseButtons.Left) return;
-            if (linkMenu != null && linkMenu.Visible) linkMenu.Hide();
+            if (linkMenu != null && linkMenu.Visible) linkMenu.Close();
             SyncChromeZOrder();
         }
 
@@ -1006,7 +1005,7 @@ namespace BMSCollab
                 if (split > 0 && TryParseLinkBox(value.Substring(0, split), out x, out y, out width, out height) && IsWebUrl(url))
                     ShowLinkFrame(x, y, width, height, url);
             }
-            else if (text == "linkmenu:close") { if (linkMenu != null) linkMenu.Hide(); }
+            else if (text == "linkmenu:close") { if (linkMenu != null) linkMenu.Close(); }
             else if (text.StartsWith("linkmov:")) ShowNativeLinkMenu(text.Substring("linkmov:".Length), true);
             else if (text.StartsWith("linkmenu:")) ShowNativeLinkMenu(text.Substring("linkmenu:".Length), false);
             else if (text.StartsWith("linkedit:"))
