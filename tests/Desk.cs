@@ -73,7 +73,7 @@ namespace BMSCollab.Tests
             form.Invoke(act);
         }
 
-        // 页面（视图 1 是工作台，2 是业务页）发来一条消息。
+        // 工作台页面发来一条消息。
         public void Post(string text)
         {
             Do(delegate { Web.CoreWebView2.PostFromPage(text); });

@@ -26,9 +26,8 @@ namespace BMSCollab.Tests
             }
         }
 
-        // Mono 在 64 位上读不回“已最大化”，所以这里看窗口是否铺满屏幕。
         [Fact]
-        public void CaptionButtonsRefreshMinimizeMaximizeAndClose()
+        public void CaptionButtonsRefreshMinimizeMaximizeRestoreAndClose()
         {
             using (Desk desk = new Desk())
             {
@@ -41,11 +40,12 @@ namespace BMSCollab.Tests
                 desk.WaitSaid(" post page:ready");
                 desk.Do(delegate { refresh.PerformClick(); });
                 desk.Wait(() => desk.Count(" navigate " + Site.Root + "page") == 2 && desk.Count(" navigate " + StartUrl) == 2);
+                desk.Do(delegate { maximize.PerformClick(); });
+                desk.Wait(() => desk.Form.WindowState == FormWindowState.Maximized && maximize.Text == "❐");
+                desk.Do(delegate { maximize.PerformClick(); });
+                desk.Wait(() => desk.Form.WindowState == FormWindowState.Normal && maximize.Text == "□");
                 desk.Do(delegate { minimize.PerformClick(); });
                 desk.Wait(() => desk.Form.WindowState == FormWindowState.Minimized);
-                desk.Do(delegate { desk.Form.WindowState = FormWindowState.Normal; });
-                desk.Do(delegate { maximize.PerformClick(); });
-                desk.Wait(() => desk.Form.Width >= Screen.FromControl(desk.Form).Bounds.Width);
                 desk.Do(delegate { close.PerformClick(); });
                 desk.WaitClosed();
             }
@@ -59,8 +59,11 @@ namespace BMSCollab.Tests
                 Control caption = desk.Field<Control>("caption");
                 desk.Do(delegate { Desk.Invoke(caption, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 300, 10, 0)); });
                 Assert.Contains("SendMessage hwnd=0x" + desk.On(() => desk.Form.Handle.ToString("x")) + " msg=0xA1 wParam=2", desk.User32());
-                desk.Do(delegate { Desk.Invoke(caption, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 2, 300, 10, 0)); });
-                desk.Wait(() => desk.Form.Width >= Screen.FromControl(desk.Form).Bounds.Width);
+                MouseEventArgs doubleClick = new MouseEventArgs(MouseButtons.Left, 2, 300, 10, 0);
+                desk.Do(delegate { Desk.Invoke(caption, "OnMouseDown", doubleClick); });
+                desk.Wait(() => desk.Form.WindowState == FormWindowState.Maximized);
+                desk.Do(delegate { Desk.Invoke(caption, "OnMouseDown", doubleClick); });
+                desk.Wait(() => desk.Form.WindowState == FormWindowState.Normal);
             }
         }
 
@@ -91,12 +94,18 @@ namespace BMSCollab.Tests
                 Assert.Equal(17, hit(size.Width - 2, size.Height - 2));
                 Assert.Equal(1, hit(size.Width / 2, size.Height / 2));
 
-                IntPtr info = Marshal.AllocHGlobal(40);
-                for (int i = 0; i < 40; i += 4) Marshal.WriteInt32(info, i, 0);
-                desk.Do(delegate { Desk.Invoke(desk.Form, "WndProc", Message.Create(desk.Form.Handle, 0x24, IntPtr.Zero, info)); });
+                // 最大化时边缘不再报缩放，WM_NCCALCSIZE 与 WM_GETMINMAXINFO 都给出工作区。
+                desk.Do(delegate { desk.Form.WindowState = FormWindowState.Maximized; });
+                desk.Wait(() => desk.Form.WindowState == FormWindowState.Maximized);
+                Assert.Equal(1, hit(2, 2));
                 Rectangle work = desk.On(() => Screen.FromControl(desk.Form).WorkingArea);
-                Assert.Equal(work.Width, Marshal.ReadInt32(info, 8));
-                Assert.Equal(work.Height, Marshal.ReadInt32(info, 12));
+                IntPtr info = Marshal.AllocHGlobal(72);
+                for (int i = 0; i < 72; i += 4) Marshal.WriteInt32(info, i, 0);
+                desk.Do(delegate { Desk.Invoke(desk.Form, "WndProc", Message.Create(desk.Form.Handle, 0x83, (IntPtr)1, info)); });
+                Assert.Equal(new[] { work.Left, work.Top, work.Right, work.Bottom },
+                    new[] { Marshal.ReadInt32(info, 0), Marshal.ReadInt32(info, 4), Marshal.ReadInt32(info, 8), Marshal.ReadInt32(info, 12) });
+                desk.Do(delegate { Desk.Invoke(desk.Form, "WndProc", Message.Create(desk.Form.Handle, 0x24, IntPtr.Zero, info)); });
+                Assert.Equal(work.Size, new Size(Marshal.ReadInt32(info, 8), Marshal.ReadInt32(info, 12)));
                 Marshal.FreeHGlobal(info);
             }
         }
