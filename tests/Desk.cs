@@ -86,7 +86,7 @@ namespace BMSCollab.Tests
                 if (!form.IsDisposed && On(done)) return;
                 Thread.Sleep(50);
             }
-            Assert.Fail("timed out; output:\n" + Said() + On(() => form.Bounds + " " + Screen.FromControl(form).Bounds + " " + form.WindowState));
+            Assert.Fail("timed out; output:\n" + Said());
         }
 
         public void WaitClosed()

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Xunit;
@@ -77,10 +76,9 @@ namespace BMSCollab.Tests
                 Func<int, int, int> hit = (x, y) => desk.On(delegate
                 {
                     Point screen = desk.Form.PointToScreen(new Point(x, y));
-                    object[] args = { Message.Create(desk.Form.Handle, 0x84, IntPtr.Zero, (IntPtr)((screen.Y << 16) | screen.X)) };
-                    Message m = (Message)args[0];
+                    Message m = Message.Create(desk.Form.Handle, 0x84, IntPtr.Zero, (IntPtr)((screen.Y << 16) | screen.X));
                     m.Result = (IntPtr)1;
-                    args[0] = m;
+                    object[] args = { m };
                     Desk.Invoke(desk.Form, "AdjustHitTest", args);
                     return ((Message)args[0]).Result.ToInt32();
                 });
