@@ -141,8 +141,17 @@ namespace BMSCollab.Tests
             {
                 desk.Post("flash");
                 desk.Wait(() => desk.User32().Contains("FlashWindowEx hwnd=0x" + desk.Form.Handle.ToString("x") + " flags=2 count=3"));
+                int before = desk.User32().Length;
                 desk.Post("flash:stop");
-                desk.Wait(() => desk.User32().Contains(" flags=0 count=0"));
+                desk.Wait(() => desk.User32().Substring(before).Contains(" flags=0 count=0"));
+                // 窗口在前台时（BeginResize 先把它设为前台）不闪。
+                desk.Do(delegate { desk.Form.BeginResize(17); });
+                before = desk.User32().Length;
+                desk.Post("flash");
+                desk.Post("version");
+                desk.WaitSaid(" post version:1.0.13:win7");
+                Assert.Contains(" flags=0 count=0", desk.User32().Substring(before));
+                Assert.DoesNotContain(" flags=2", desk.User32().Substring(before));
             }
         }
 
