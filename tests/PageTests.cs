@@ -26,6 +26,7 @@ namespace BMSCollab.Tests
                 Size client = desk.On(() => desk.Form.ClientSize);
                 Assert.Equal(new Rectangle(96, 40, client.Width - 96, client.Height - 40), desk.On(() => desk.Page.Bounds));
                 Assert.True(desk.On(() => desk.Page.Visible && desk.Field<Panel>("pageCorner").Visible));
+                Assert.True(desk.On(() => desk.Form.Controls.GetChildIndex(desk.Page) < desk.Form.Controls.GetChildIndex(desk.Web)));
                 Assert.False(desk.On(() => desk.Page.Region.IsVisible(1, 1)));
                 Assert.True(desk.On(() => desk.Page.Region.IsVisible(20, 20)));
             }
