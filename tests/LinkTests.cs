@@ -66,10 +66,9 @@ namespace BMSCollab.Tests
                 desk.Do(delegate { ((Button)editor.CancelButton).PerformClick(); });
                 desk.Wait(() => !editor.Visible);
 
-                int anchor = desk.On(() => desk.Web.PointToScreen(new System.Drawing.Point(0, 400)).Y);
-                desk.Post("linkedit:100,400," + desk.On(() => desk.Web.Width) + "," + desk.On(() => desk.Web.Height) + Unit + "" + Unit + "" + Unit + "" + Unit + "add");
-                desk.Wait(() => editor.Visible && desk.Field<Label>("linkTitleLabel").Text == "添加链接");
-                Assert.Equal(anchor - editor.Height - 8, desk.On(() => editor.Top));
+                desk.Post("linkedit:100,400," + desk.On(() => desk.Web.Width) + "," + desk.On(() => desk.Web.Height) + Unit + Unit + Unit + Unit + "add");
+                desk.Wait(() => editor.Visible && desk.Field<Label>("linkTitleLabel").Text == "添加链接"
+                    && editor.Top == desk.Web.PointToScreen(new System.Drawing.Point(0, 400)).Y - editor.Height - 8);
                 desk.Post("linkedit:close");
                 desk.Wait(() => !editor.Visible);
             }

@@ -114,9 +114,10 @@ namespace BMSCollab.Tests
         {
             using (Desk desk = new Desk())
             {
-                Rectangle normal = desk.On(() => desk.Form.Bounds);
+                Rectangle normal = Rectangle.Empty;
                 desk.Do(delegate
                 {
+                    normal = desk.Field<Rectangle>("normalBounds");
                     Desk.Invoke(desk.Form, "WndProc", Message.Create(desk.Form.Handle, 0x0112, (IntPtr)0xF120, IntPtr.Zero));
                     desk.Form.Bounds = new Rectangle(0, 0, 900, 600);
                 });
