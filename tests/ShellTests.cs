@@ -168,7 +168,7 @@ namespace BMSCollab.Tests
                 desk.WaitClosed();
                 Assert.Contains(" post progress:100", desk.Said());
             }
-            for (int i = 0; i < 200 && !File.Exists(dest + ".args"); i++) System.Threading.Thread.Sleep(50);
+            for (int i = 0; i < 200 && !(File.Exists(dest + ".args") && new FileInfo(dest + ".args").Length > 0); i++) System.Threading.Thread.Sleep(50);
             Assert.Equal("/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /CLOSEAPPLICATIONS", File.ReadAllText(dest + ".args"));
         }
 
