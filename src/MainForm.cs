@@ -856,7 +856,7 @@ namespace BMSCollab
         {
             if (m.Result.ToInt32() != HTCLIENT) return;
 
-            int lp = m.LParam.ToInt32();
+            int lp = unchecked((int)m.LParam.ToInt64());
             // LOWORD/HIWORD 分别为屏幕 x/y
             int sx = (short)(lp & 0xFFFF);
             int sy = (short)((lp >> 16) & 0xFFFF);
@@ -1119,7 +1119,8 @@ namespace BMSCollab
         {
             Uri uri;
             if (!Uri.TryCreate(url, UriKind.Absolute, out uri)) return false;
-            if (uri.Scheme != "http" && uri.Scheme != "https") return false;
+            // 安装包只经 HTTPS 下载；明文 HTTP 只放行本机地址。
+            if (uri.Scheme != "https" && !(uri.Scheme == "http" && uri.IsLoopback)) return false;
             string host = (uri.Host ?? "").ToLowerInvariant();
             if (host != "desk.example" && host != "www.desk.example" && host != "192.168.0.252"
                 && host != "127.0.0.1" && host != "localhost") return false;
@@ -1160,6 +1161,7 @@ namespace BMSCollab
             };
             client.DownloadFileCompleted += delegate(object sender, AsyncCompletedEventArgs args)
             {
+                client.Dispose();
                 if (IsDisposed) return;
                 BeginInvoke(new Action(delegate
                 {
@@ -1179,7 +1181,7 @@ namespace BMSCollab
                 }));
             };
             try { client.DownloadFileAsync(new Uri(url), dest); }
-            catch (Exception) { PostDesk("progress:error:下载失败"); }
+            catch (Exception) { client.Dispose(); PostDesk("progress:error:下载失败"); }
         }
 
         private void OnNewWindow(object sender, CoreWebView2NewWindowRequestedEventArgs e)

@@ -179,7 +179,8 @@ namespace BMSCollab.Tests
             {
                 desk.Post("update:http://elsewhere.example/download/bms-collab/BMS-Collab-Setup-x64.exe");
                 desk.Post("update:" + Site.Root + "download/bms-collab/other.exe");
-                desk.Wait(() => desk.Count(" post progress:error:安装包地址无效") == 2);
+                desk.Post("update:http://desk.example/download/bms-collab/BMS-Collab-Setup-x64.exe");
+                desk.Wait(() => desk.Count(" post progress:error:安装包地址无效") == 3);
                 desk.Post("update:" + Site.Root + "gone/download/bms-collab/BMS-Collab-Setup-x64.exe");
                 desk.WaitSaid(" post progress:error:下载失败");
                 Assert.False(desk.Form.IsDisposed);
