@@ -717,9 +717,9 @@ namespace BMSCollab
         private void ApplyCornerRegion()
         {
             if (!IsHandleCreated) return;
-            bool normal = WindowState != FormWindowState.Normal;
-            if (shapeReady && shapedMax == normal && shapedW == Width && shapedH == Height) return;
-            shapeReady = true; shapedMax = normal; shapedW = Width; shapedH = Height;
+            bool maximized = WindowState != FormWindowState.Normal;
+            if (shapeReady && shapedMax == maximized && shapedW == Width && shapedH == Height) return;
+            shapeReady = true; shapedMax = maximized; shapedW = Width; shapedH = Height;
             if (edge != null) edge.Hide();
             // 不给整个窗口挂 HRGN，圆角只裁在业务面板上。
             SetWindowRgn(Handle, IntPtr.Zero, false);
