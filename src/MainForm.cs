@@ -56,7 +56,7 @@ namespace BMSCollab
         private readonly Panel pageCorner = new Panel();
         private readonly CaptionBar caption = new CaptionBar();
         private readonly Task<CoreWebView2Environment> webEnvTask;
-        private int railWidth = 96;
+        private int railWidth = RailWidth;
         private const int RailWidth = 96;
         private const int CaptionHeight = 40;
         private SmoothEdge edge;
@@ -627,7 +627,7 @@ namespace BMSCollab
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
-            edge = new SmoothEdge(this, 12) { Owner = this };
+            edge = new SmoothEdge(this, CornerRadius) { Owner = this };
             CreateResizeEdges();
             ApplyCornerRegion();
         }
@@ -1134,7 +1134,7 @@ namespace BMSCollab
         {
             // Windows 7 does not enable TLS 1.2 by default for .NET. Without this,
             // downloading the HTTPS installer fails at the TLS negotiation step.
-            try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)(0xC0 | 0x300 | 0xC00 | 0x3000); }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch (NotSupportedException)
             {
                 try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12; }
