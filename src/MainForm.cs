@@ -1078,7 +1078,7 @@ namespace BMSCollab
             info.hwnd = Handle;
             info.dwFlags = start ? FLASHW_TRAY : FLASHW_STOP;
             info.uCount = start ? 3u : 0u;
-            info.dwTimeout = start ? 0u : 0u;
+            info.dwTimeout = 0;
             FlashWindowEx(ref info);
         }
 
@@ -1174,7 +1174,7 @@ namespace BMSCollab
                         info.FileName = dest;
                         info.Arguments = "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /CLOSEAPPLICATIONS";
                         info.UseShellExecute = true;
-                        System.Diagnostics.Process.Start(info);
+                        Process.Start(info);
                     }
                     catch (Exception) { PostDesk("progress:error:无法启动安装程序"); return; }
                     Close();
@@ -1196,7 +1196,7 @@ namespace BMSCollab
                 ProcessStartInfo info = new ProcessStartInfo();
                 info.FileName = url;
                 info.UseShellExecute = true;
-                System.Diagnostics.Process.Start(info);
+                Process.Start(info);
             }
             catch (Exception) { }
         }
